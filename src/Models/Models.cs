@@ -48,6 +48,44 @@ public sealed class ProjectAutoFittingState
     public string Material { get; set; } = "";
 }
 
+public sealed class ProjectWireState
+{
+    public double StartX { get; set; }
+    public double StartY { get; set; }
+    public double EndX { get; set; }
+    public double EndY { get; set; }
+    public ElectricalWireKind Kind { get; set; }
+    public double CrossSectionMm2 { get; set; }
+    public string CableName { get; set; } = "";
+}
+
+public sealed class ProjectElementState
+{
+    public Guid Id { get; set; }
+    public MepElementKind Kind { get; set; }
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Rotation { get; set; }
+    public double Width { get; set; }
+    public double Height { get; set; }
+}
+
+/// <summary>
+/// A placed library material with a full copy of the material, so a project opens without the
+/// library it was drawn with.
+/// </summary>
+public sealed class ProjectPlacedMaterialState
+{
+    public Guid MaterialId { get; set; }
+    public LibraryMaterial MaterialSnapshot { get; set; } = new();
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Width { get; set; }
+    public double Height { get; set; }
+    public double Rotation { get; set; }
+    public bool ShowsInnerView { get; set; }
+}
+
 public sealed class ProjectTextState
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -65,6 +103,37 @@ public sealed class ProjectTextState
 public sealed class EditableLibraryCatalog
 {
     public List<EditableLibraryCategory> Categories { get; set; } = new();
+}
+
+public sealed class EditableLibraryCategory
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public string Icon { get; set; } = "";
+    public bool IsBuiltIn { get; set; }
+    public List<EditableLibrarySubcategory> Subcategories { get; set; } = new();
+}
+
+public sealed class EditableLibrarySubcategory
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Name { get; set; } = "";
+    public bool IsBuiltIn { get; set; }
+}
+
+/// <summary>
+/// One orderable version of a material; blank fields keep the material's own values.
+/// </summary>
+public sealed class MaterialVariant
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string DisplayName { get; set; } = "";
+    public string Model { get; set; } = "";
+    public string Article { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Size { get; set; } = "";
+    public int? DN { get; set; }
+    public Dictionary<string, string> Properties { get; set; } = new();
 }
 
 public sealed class MaterialConnector
