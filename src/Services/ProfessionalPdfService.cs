@@ -39,7 +39,7 @@ public sealed class ProfessionalPdfService
 
         var page = document.AddPage();
         // Горизонтальний формат. Основна ділянка креслення + вузька легенда справа.
-        page.Size = pageSize == DrawingPdfPageSize.A2 ? PageSize.A3 : PageSize.A4;
+        page.Size = pageSize == DrawingPdfPageSize.A2 ? PageSize.A2 : PageSize.A3;
         page.Orientation = PdfSharp.PageOrientation.Landscape;
 
         using XGraphics gfx = XGraphics.FromPdfPage(page);
@@ -58,9 +58,9 @@ public sealed class ProfessionalPdfService
 
         double drawX = content;
         double drawY = contentY;
-        // The drawing gets the width left after the legend panel and a 6 pt gap. Example for A4
-        // landscape (842 pt wide): margin 11, contentW 820, drawW 820 - 118 - 6 = 696, panelX 713,
-        // and the panel ends at 831.
+        // The drawing gets the width left after the legend panel and a 6 pt gap. Example for A3
+        // landscape (1191 pt wide): margin 11, contentW 1169, drawW 1169 - 118 - 6 = 1045, panelX
+        // 1062, and the panel ends at 1180.
         double drawW = contentW - legendW - 6;
         double drawH = contentH;
 
@@ -260,12 +260,12 @@ public sealed class ProfessionalPdfService
 
         DrawTextClipped(gfx, Safe(info.DrawingName, "Схема інженерних систем"), x + 10, cy, width - 20, 10, true, Dark);
         cy += 27;
-        DrawTextClipped(gfx, Safe(info.DrawingName, "Схема інженерних систем"), x + 10, cy, width - 20, 10, true, Dark);
+        DrawTextClipped(gfx, Safe(info.ObjectName, project.ProjectName), x + 10, cy, width - 20, 10, true, Dark);
         cy += 22;
 
         if (!string.IsNullOrWhiteSpace(info.ObjectAddress))
         {
-            DrawTextClipped(gfx, Safe(info.ObjectName, project.ProjectName), x + 10, cy, width - 20, 7.5, false, Muted);
+            DrawTextClipped(gfx, info.ObjectAddress, x + 10, cy, width - 20, 7.5, false, Muted);
             cy += 20;
         }
 
