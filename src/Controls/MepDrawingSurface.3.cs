@@ -506,6 +506,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         SelectedPipeSize = sourcePipe.Size;
         Material = sourcePipe.Material;
         AnimateFlow = sourcePipe.AnimateFlow;
+        PipeQuickPicked?.Invoke(sourcePipe);
 
         Tool = EditorTool.Pipe;
 
@@ -658,6 +659,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         WireKind = sourceWire.Kind;
         WireCrossSectionMm2 = sourceWire.CrossSectionMm2;
         WireCableName = sourceWire.CableName ?? "";
+        WireQuickPicked?.Invoke(sourceWire);
 
         Tool = EditorTool.Wire;
 
