@@ -675,6 +675,10 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         placed.MirrorX = !placed.MirrorX;
 
+        // The moves are applied in one pass: mirroring swaps connectors that face each other, and
+        // moving them one at a time would carry the first connector's ends back with the second.
+        List<(Point Old, Point New)> pipeMoves = new();
+        List<(Point Old, Point New)> wireMoves = new();
         foreach ((MaterialConnector connector, Point oldWorldPoint) in before)
         {
             Point newWorldPoint = GetLibraryConnectorWorldPosition(placed, connector);
@@ -686,13 +690,16 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
             if (IsElectricalConnector(connector))
             {
-                MoveWireNetworkFromConnection(oldWorldPoint, newWorldPoint, tolerance);
+                wireMoves.Add((oldWorldPoint, newWorldPoint));
             }
             else
             {
-                MovePipeNetworkFromConnection(oldWorldPoint, newWorldPoint, tolerance);
+                pipeMoves.Add((oldWorldPoint, newWorldPoint));
             }
         }
+
+        MovePipeEnds(pipeMoves, tolerance);
+        MoveWireEnds(wireMoves, tolerance);
 
         RebuildAutomaticFittings();
         InvalidateVisual();
@@ -801,7 +808,7 @@ private void PlaceLibraryMaterial(LibraryMaterial material, Point position)
         }
 
         _libraryMaterials.Add(placed);
-        ElementCountChanged?.Invoke(_elements.Count + _libraryMaterials.Count);
+        ElementCountChanged?.Invoke(ElementCount);
         InvalidateVisual();
     }
 
@@ -818,7 +825,7 @@ private void PlaceLibraryMaterial(LibraryMaterial material, Point position)
         _elements.Add(element);
         _selectedElementIndex = _elements.Count - 1;
         _selectedPipeIndex = -1;
-        ElementCountChanged?.Invoke(_elements.Count);
+        ElementCountChanged?.Invoke(ElementCount);
         InvalidateVisual();
     }
 }

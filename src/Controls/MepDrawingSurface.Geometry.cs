@@ -300,16 +300,6 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         MoveWireEnds(wireMoves, tolerance);
     }
 
-    private void MovePipeNetworkFromConnection(Point oldPoint, Point newPoint, double tolerance)
-    {
-        MovePipeEnds(new[] { (oldPoint, newPoint) }, tolerance);
-    }
-
-    private void MoveWireNetworkFromConnection(Point oldPoint, Point newPoint, double tolerance)
-    {
-        MoveWireEnds(new[] { (oldPoint, newPoint) }, tolerance);
-    }
-
     /// <summary>
     /// Each end follows the first move whose old point it lies on; every pipe is read once, so
     /// the moves cannot chain into each other.
