@@ -391,7 +391,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
                 opaque = new Rect(0, 0, 1, 1);
             }
 
-            if (i == _selectedLibraryMaterialIndex || _selectedLibraryMaterialIndices.Contains(i))
+            if (IsShownSelected(i, _selectedLibraryMaterialIndex, _selectedLibraryMaterialIndices))
             {
                 // The outline follows the visible pixels, not the transparent margin of the file.
                 selectionPen ??= CreateSelectionPen();
@@ -471,7 +471,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
                     break;
             }
 
-            if (i == _selectedElementIndex || _selectedElementIndices.Contains(i))
+            if (IsShownSelected(i, _selectedElementIndex, _selectedElementIndices))
             {
                 selectionPen ??= CreateSelectionPen();
                 var outline = new Rect(-w / 2, -h / 2, w, h);
@@ -613,7 +613,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             var brush = GetSystemBrush(pipe.SystemKind);
             var width = GetZoomAwarePipeWorldSize(GetPipeWorldWidth(pipe.Size.OutsideDiameterMm), 1.5);
 
-            if (i == _selectedPipeIndex || _selectedPipeIndices.Contains(i))
+            if (IsShownSelected(i, _selectedPipeIndex, _selectedPipeIndices))
             {
                 var halo = new Pen(SelectionHaloBrush, width + WorldLengthForScreenPixels(8))
                 {
@@ -658,7 +658,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
                 DrawRunLabel(dc, label, pipe.Start, pipe.End, width / 2, brush);
             }
 
-            if (i == _selectedPipeIndex || _selectedPipeIndices.Contains(i))
+            if (IsShownSelected(i, _selectedPipeIndex, _selectedPipeIndices))
             {
                 DrawEndpoint(dc, pipe.Start, brush, true);
                 DrawEndpoint(dc, pipe.End, brush, true);
@@ -761,7 +761,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         for (var i = 0; i < _wires.Count; i++)
         {
             var wire = _wires[i];
-            if (i == _selectedWireIndex || _selectedWireIndices.Contains(i))
+            if (IsShownSelected(i, _selectedWireIndex, _selectedWireIndices))
                 dc.DrawLine(CreateRoundPen(SelectionHaloBrush, width + WorldLengthForScreenPixels(7)), wire.Start, wire.End);
 
             dc.DrawLine(CreateRoundPen(GetWireBrush(wire.Kind, wire.CableName), width), wire.Start, wire.End);
@@ -781,7 +781,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
                 DrawRunLabel(dc, label, wire.Start, wire.End, width / 2, brush);
             }
 
-            if (i == _selectedWireIndex || _selectedWireIndices.Contains(i))
+            if (IsShownSelected(i, _selectedWireIndex, _selectedWireIndices))
             {
                 DrawWireEndpoint(dc, wire.Start, brush);
                 DrawWireEndpoint(dc, wire.End, brush);
@@ -1083,5 +1083,13 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         }
 
         return DefaultTextColor;
+    }
+
+    /// <summary>
+    /// Selection marks are for the screen only; the PDF and PNG snapshots draw with _exportMode set.
+    /// </summary>
+    private bool IsShownSelected(int index, int single, HashSet<int> multi)
+    {
+        return !_exportMode && (index == single || multi.Contains(index));
     }
 }

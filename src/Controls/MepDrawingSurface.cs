@@ -305,6 +305,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         var visual = new DrawingVisual();
 
+        // Selection marks stay off the snapshot.
+        _exportMode = true;
         using (var dc = visual.RenderOpen())
         {
             // The white fill covers the entire export in world units before translation; otherwise
@@ -330,6 +332,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
             dc.Pop();
         }
+        _exportMode = false;
 
         rtb.Render(visual);
         // Frozen, the bitmap can be handed to the PDF or file export code off the UI thread.
@@ -371,6 +374,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         var visual = new DrawingVisual();
 
+        // Selection marks stay off the snapshot.
+        _exportMode = true;
         using (var dc = visual.RenderOpen())
         {
             dc.DrawRectangle(
@@ -390,6 +395,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
             dc.Pop();
         }
+        _exportMode = false;
 
         rtb.Render(visual);
         rtb.Freeze();
