@@ -46,7 +46,7 @@ public partial class LibraryNameDialog : Window
     {
         if (string.IsNullOrWhiteSpace(Value))
         {
-            MessageBox.Show("Введіть назву.", "CYRERA MEP", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(GlobalUiLocalization.Translate("Введіть назву."), "CYRERA MEP", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 

@@ -43,7 +43,7 @@ public partial class SupportContactsWindow : Window
         // TrimEnd drops the final line break that AppendLine adds, so the pasted text does not end
         // with an empty line.
         Clipboard.SetText(content.ToString().TrimEnd());
-        MessageBox.Show("Контактні дані скопійовано.", "CYRERA MEP",
+        MessageBox.Show(GlobalUiLocalization.Translate("Контактні дані скопійовано."), "CYRERA MEP",
             MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
@@ -63,7 +63,7 @@ public partial class SupportContactsWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Не вдалося відкрити посилання.\n\n" + ex.Message,
+            MessageBox.Show(GlobalUiLocalization.Translate("Не вдалося відкрити посилання.\n\n") + ex.Message,
                 "CYRERA MEP", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
