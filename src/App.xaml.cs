@@ -19,7 +19,7 @@ public partial class App : Application
         // Closing the licence dialog must not end the application before the main window exists.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         var status = LicenseService.Current.Check();
-        if (!(status.CanRun && status.IsFull) && new LicenseWindow(status).ShowDialog() != true)
+        if (!(status.CanRun && status.IsFull) && ShowLicenseDialog(status) != true)
         {
             Shutdown();
             return;
@@ -30,5 +30,12 @@ public partial class App : Application
         MainWindow = window;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         window.Show();
+    }
+
+    private static bool? ShowLicenseDialog(Models.LicenseStatus status)
+    {
+        var dialog = new LicenseWindow(status);
+        GlobalUiLocalization.ApplyTo(dialog);
+        return dialog.ShowDialog();
     }
 }

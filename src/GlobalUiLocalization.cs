@@ -307,9 +307,8 @@ public static class GlobalUiLocalization
         new("Креслення в PNG…", "Zeichnung als PNG…", "Drawing to PNG…"),
         // "Bearbeiten" and "Edit" already belong to "Редагувати", so the menu takes other words.
         new("Правка", "Bearbeitung", "Editing"),
-        // The same word is the Undo command of the main window and the Cancel button of the
-        // dialogs; Cancel is its plain meaning.
         new("Скасувати", "Abbrechen", "Cancel"),
+        new("Скасувати дію", "Rückgängig", "Undo"),
         new("Повторити", "Wiederholen", "Redo"),
         new("Вигляд", "Ansicht", "View"),
         new("Показувати сітку", "Raster anzeigen", "Show grid"),
@@ -383,7 +382,8 @@ public static class GlobalUiLocalization
         new("Елементів:", "Elemente:", "Elements:"),
         new("Фітингів:", "Formstücke:", "Fittings:"),
 
-        // MainWindow: project panel ("Ревізія" keeps the drainage row's meaning, since a text has one row)
+        // MainWindow: project panel
+        new("Ревізія креслення", "Zeichnungsrevision", "Drawing revision"),
         new("Проєкт", "Projekt", "Project"),
         new("Назва проєкту", "Projektname", "Project name"),
         new("Об'єкт", "Objekt", "Site"),

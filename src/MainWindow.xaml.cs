@@ -412,8 +412,8 @@ public partial class MainWindow : Window
 
     private async void ExportLibrary_Click(object sender, RoutedEventArgs e)
     {
-        var nameDialog = new LibraryNameDialog(T("Експорт бібліотеки"), T("Назва пакета бібліотеки:"), "CYRERA MEP Library") { Owner = this };
-        if (nameDialog.ShowDialog() != true)
+        var nameDialog = new LibraryNameDialog(T("Експорт бібліотеки"), T("Назва пакета бібліотеки:"), "CYRERA MEP Library");
+        if (ShowTranslated(nameDialog) != true)
             return;
 
         await ExportTo(LibraryFilter, path => new LibraryPackageService(new MaterialLibraryService()).ExportAsync(path, nameDialog.Value));
@@ -453,8 +453,18 @@ public partial class MainWindow : Window
     private void Theme_Click(object sender, RoutedEventArgs e) => ThemeService.Toggle();
 
     private void License_Click(object sender, RoutedEventArgs e) =>
-        new LicenseWindow(LicenseService.Current.Check()) { Owner = this }.ShowDialog();
+        ShowTranslated(new LicenseWindow(LicenseService.Current.Check()));
 
     private void Support_Click(object sender, RoutedEventArgs e) =>
-        new SupportContactsWindow { Owner = this }.ShowDialog();
+        ShowTranslated(new SupportContactsWindow());
+
+    /// <summary>
+    /// These dialogs do not translate their own texts, so they are translated before they open.
+    /// </summary>
+    private bool? ShowTranslated(Window dialog)
+    {
+        dialog.Owner = this;
+        GlobalUiLocalization.ApplyTo(dialog);
+        return dialog.ShowDialog();
+    }
 }
