@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Cyrera.Mep.Models;
+using Cyrera.Mep.Services;
 
 namespace Cyrera.Mep.Controls;
 
@@ -35,7 +36,6 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     private const long InteractiveFrameIntervalMs = 15;
 
     private const double RunLabelFontSize = 10.0;
-    private const byte OpaqueAlphaThreshold = 12;
 
     private static readonly Color DefaultTextColor = Color.FromRgb(17, 24, 39);
     private static readonly Color SelectionColor = Color.FromRgb(37, 99, 235);
@@ -89,18 +89,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     /// </summary>
     private static Color GetSystemColor(MepSystemKind kind)
     {
-        return kind switch
-        {
-            MepSystemKind.HeatingSupply => Color.FromRgb(220, 45, 45),
-            MepSystemKind.HeatingReturn => Color.FromRgb(35, 95, 210),
-            MepSystemKind.MixedWater => Color.FromRgb(145, 65, 190),
-            MepSystemKind.ColdWater => Color.FromRgb(0, 155, 125),
-            MepSystemKind.HotWater => Color.FromRgb(245, 125, 30),
-            MepSystemKind.Circulation => Color.FromRgb(215, 55, 125),
-            MepSystemKind.Drainage => Color.FromRgb(80, 90, 100),
-            MepSystemKind.Gas => Color.FromRgb(220, 175, 0),
-            _ => Color.FromRgb(100, 110, 120)
-        };
+        var color = ProfessionalPdfService.SystemColor(kind);
+        return Color.FromRgb(color.R, color.G, color.B);
     }
 
     private static Dictionary<MepSystemKind, Brush> CreateSystemBrushes(double brightness)
@@ -1024,39 +1014,15 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             BitmapSource source = image.Format == PixelFormats.Bgra32
                 ? image
                 : new FormatConvertedBitmap(image, PixelFormats.Bgra32, null, 0);
-
-            var stride = width * 4;
-            var pixels = new byte[stride * height];
-            source.CopyPixels(pixels, stride, 0);
-
-            var minX = width;
-            var minY = height;
-            var maxX = -1;
-            var maxY = -1;
-
-            for (var y = 0; y < height; y++)
-            {
-                var rowOffset = y * stride;
-                for (var x = 0; x < width; x++)
-                {
-                    if (pixels[rowOffset + x * 4 + 3] <= OpaqueAlphaThreshold)
-                        continue;
-
-                    if (x < minX) minX = x;
-                    if (x > maxX) maxX = x;
-                    if (y < minY) minY = y;
-                    if (y > maxY) maxY = y;
-                }
-            }
-
-            if (maxX < 0)
+            var bounds = ImagePairNormalizationService.GetVisibleBounds(source);
+            if (bounds.IsEmpty)
                 return whole;
 
             return new Rect(
-                (double)minX / width,
-                (double)minY / height,
-                (double)(maxX - minX + 1) / width,
-                (double)(maxY - minY + 1) / height);
+                (double)bounds.X / width,
+                (double)bounds.Y / height,
+                (double)bounds.Width / width,
+                (double)bounds.Height / height);
         }
         catch
         {

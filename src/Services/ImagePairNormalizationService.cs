@@ -118,7 +118,7 @@ public sealed class ImagePairNormalizationService
         return source;
     }
 
-    private static Int32Rect GetVisibleBounds(BitmapSource source)
+    internal static Int32Rect GetVisibleBounds(BitmapSource source)
     {
         var width = source.PixelWidth;
         var height = source.PixelHeight;

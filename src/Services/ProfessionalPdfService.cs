@@ -570,7 +570,7 @@ public sealed class ProfessionalPdfService
         };
     }
 
-    private static XColor SystemColor(MepSystemKind kind)
+    internal static XColor SystemColor(MepSystemKind kind)
     {
         return kind switch
         {
