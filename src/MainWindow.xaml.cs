@@ -65,18 +65,7 @@ public partial class MainWindow : Window
 
     private static string TagOf(object sender) => (string)((FrameworkElement)sender).Tag;
 
-    private static string SystemName(MepSystemKind kind) => T(kind switch
-    {
-        MepSystemKind.HeatingSupply => "Опалення — подача",
-        MepSystemKind.HeatingReturn => "Опалення — обратка",
-        MepSystemKind.MixedWater => "Змішана вода",
-        MepSystemKind.ColdWater => "Холодна вода",
-        MepSystemKind.HotWater => "Гаряча вода",
-        MepSystemKind.Circulation => "Циркуляція",
-        MepSystemKind.Drainage => "Каналізація",
-        MepSystemKind.Gas => "Газ",
-        _ => kind.ToString()
-    });
+    private static string SystemName(MepSystemKind kind) => T(ProfessionalPdfService.SystemDisplayName(kind));
 
     /// <summary>
     /// The item lists hold localized names in enum or catalogue order, so a combo index is the enum

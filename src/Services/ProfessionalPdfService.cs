@@ -554,7 +554,7 @@ public sealed class ProfessionalPdfService
         return string.Join(separator, values.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x!.Trim()));
     }
 
-    private static string SystemDisplayName(MepSystemKind kind)
+    internal static string SystemDisplayName(MepSystemKind kind)
     {
         return kind switch
         {
