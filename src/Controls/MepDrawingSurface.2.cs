@@ -94,6 +94,9 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         _libraryMaterials.Clear();
         _texts.Clear();
         _libraryMaterialToPlace = null;
+        _redoPipe = null;
+        _redoWire = null;
+        _redoText = null;
         ClearAllSelections();
         CancelCurrentAction();
         PipeCountChanged?.Invoke(_pipes.Count);
@@ -217,6 +220,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         _wireStartWorld = null;
         _wirePreviewWorld = null;
         _textPlacementMode = false;
+        _libraryMaterialToPlace = null;
         _dragMode = DragMode.None;
         _dragOriginalPipe = null;
         _dragOriginalWire = null;
@@ -443,8 +447,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         }
 
         // The order of checks decides precedence: text placement, then element placement, then
-        // text hit, then double-click on material, then quick-starting a run from a connector or
-        // endpoint, then select, wire and pipe drawing.
+        // text hit, then double-click on material, then dragging an end of the selected pipe, then
+        // quick-starting a run from a connector or endpoint, then select, wire and pipe drawing.
         _escapeCanceledCurrentDrawing = false;
         Point world = ScreenToWorld(screen);
         if (_textPlacementMode)
@@ -483,6 +487,15 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         if (Tool == EditorTool.Select && e.ClickCount >= 2 && HitTestLibraryMaterial(world) is var materialHit && materialHit >= 0)
         {
             ToggleLibraryMaterialInnerView(materialHit);
+            e.Handled = true;
+            return;
+        }
+
+        // A press on an end of the selected pipe drags that end; any other pipe end quick-starts
+        // a new run below.
+        if (Tool == EditorTool.Select && HitTestPipeEnd(world, out _) >= 0)
+        {
+            BeginSelectionDrag(world);
             e.Handled = true;
             return;
         }

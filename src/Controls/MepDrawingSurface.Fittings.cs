@@ -13,7 +13,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
     /// <summary>
     /// Two runs whose directions differ by less than about 3 degrees are treated as one straight
-    /// line, so a joint between them is a reducer or nothing rather than an elbow.
+    /// line, so a joint between them is a reducer or nothing rather than an elbow. The same margin
+    /// decides whether a turn is a right angle.
     /// </summary>
     private const double CollinearSineTolerance = 0.05;
 
@@ -67,8 +68,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     /// <summary>
     /// A pipe passing through the junction (not ending there), or three or more ends meeting,
     /// make a tee; two ends make an elbow when they turn and a reducer when they continue straight
-    /// with different diameters. The lowest-indexed pipe gives the material, the system and the
-    /// rotation (the direction in which it leaves the junction).
+    /// with different diameters. The lowest-indexed pipe gives the material and the system.
     /// </summary>
     private AutoFitting? CreateFitting(Point position, SortedSet<int> pipeIndices)
     {
@@ -119,6 +119,12 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             var sine = Math.Abs(Vector.CrossProduct(a, b)) / (a.Length * b.Length);
             if (sine > CollinearSineTolerance)
             {
+                // Only a right-angle turn is an Elbow90; other bends get no fitting.
+                if (Math.Abs(a * b) / (a.Length * b.Length) > CollinearSineTolerance)
+                {
+                    return null;
+                }
+
                 kind = AutoFittingKind.Elbow90;
             }
             else if (differentSizes)
@@ -135,11 +141,25 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             return null;
         }
 
-        // The first pipe leaves the junction towards its farther end, which also covers a run
-        // that passes straight through a tee.
-        var leaving = Distance(first.End, position) >= Distance(first.Start, position)
-            ? first.End - position
-            : first.Start - position;
+        // The drawing puts an elbow's legs at local +X and +Y, a tee's branch at +Y and a reducer's
+        // small end at +X, so the rotation turns those onto the pipes. An elbow's +X leg goes on
+        // the run from which the other lies a positive quarter turn away; a tee's branch is the
+        // end with no run straight opposite it. A tee with no such end (a cross) follows the
+        // first pipe, leaving the junction towards its farther end.
+        static bool Opposite(Vector a, Vector b) =>
+            a * b < 0 && Math.Abs(Vector.CrossProduct(a, b)) / (a.Length * b.Length) <= CollinearSineTolerance;
+        var branch = endDirections.FirstOrDefault(d => !endDirections.Any(o => Opposite(d, o)));
+        var leaving = kind switch
+        {
+            AutoFittingKind.Elbow90 => Vector.CrossProduct(endDirections[0], endDirections[1]) > 0
+                ? endDirections[0]
+                : endDirections[1],
+            AutoFittingKind.Reducer => diameters[0] < diameters[1] ? endDirections[0] : endDirections[1],
+            _ when branch.Length > 0 => new Vector(branch.Y, -branch.X),
+            _ => Distance(first.End, position) >= Distance(first.Start, position)
+                ? first.End - position
+                : first.Start - position
+        };
 
         return new AutoFitting
         {

@@ -202,7 +202,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     /// </summary>
     private double GetZoomAwarePipeWorldSize(double worldSize, double minScreenPixels)
     {
-        return Math.Max(worldSize, minScreenPixels / _zoom);
+        return Math.Max(worldSize, minScreenPixels / RenderZoom);
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     /// </summary>
     private double GetFixedWireWorldSize(double screenPixels)
     {
-        return screenPixels / _zoom;
+        return screenPixels / RenderZoom;
     }
 
     private static double GetPipeWorldWidth(double outsideDiameterMm)
@@ -225,8 +225,14 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     /// </summary>
     private double WorldLengthForScreenPixels(double screenPixels)
     {
-        return screenPixels / _zoom;
+        return screenPixels / RenderZoom;
     }
+
+    /// <summary>
+    /// The PDF and PNG snapshots draw at zoom 1, so the same drawing exports the same way whatever
+    /// the screen zoom is.
+    /// </summary>
+    private double RenderZoom => _exportMode ? 1.0 : _zoom;
 
     private Pen CreateSelectionPen()
     {
@@ -594,7 +600,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         if (_pipes.Count == 0)
             return;
 
-        var flowOn = AnimateFlow;
+        // The flow dashes are an on-screen animation and stay off the snapshots.
+        var flowOn = AnimateFlow && !_exportMode;
         var flowTravel = _animationClock.Elapsed.TotalSeconds * FlowWorldUnitsPerSecond;
 
         for (var i = 0; i < _pipes.Count; i++)

@@ -120,10 +120,15 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         return -1;
     }
 
+    /// <summary>
+    /// Only the selected pipe's ends can be dragged; a press on any other pipe end quick-starts a
+    /// new run instead.
+    /// </summary>
     private int HitTestPipeEnd(Point world, out DragMode mode)
     {
         var tolerance = PipeEndHitPixels / _zoom;
-        for (var i = _pipes.Count - 1; i >= 0; i--)
+        var i = _selectedPipeIndex;
+        if (i >= 0 && i < _pipes.Count)
         {
             if (Distance(world, _pipes[i].Start) <= tolerance)
             {
@@ -174,9 +179,9 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
     /// <summary>
     /// Left press with the Select tool. The hit order follows what the user most likely means:
-    /// text, library material, element, a pipe end (to stretch the pipe), a pipe body, a wire
-    /// body. Ctrl or Shift only toggles the hit item; pressing an item of a multi-selection moves
-    /// the whole selection; empty space starts a marquee.
+    /// text, an end of the selected pipe (to stretch it), library material, element, a pipe body,
+    /// a wire body. Ctrl or Shift only toggles the hit item; pressing an item of a multi-selection
+    /// moves the whole selection; empty space starts a marquee.
     /// </summary>
     private void BeginSelectionDrag(Point world)
     {
@@ -189,6 +194,10 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         {
             mode = DragMode.MoveText;
         }
+        else if ((index = HitTestPipeEnd(world, out var endMode)) >= 0)
+        {
+            mode = endMode;
+        }
         else if ((index = HitTestLibraryMaterial(world)) >= 0)
         {
             mode = DragMode.MoveLibraryMaterial;
@@ -196,10 +205,6 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         else if ((index = HitTestElement(world)) >= 0)
         {
             mode = DragMode.MoveElement;
-        }
-        else if ((index = HitTestPipeEnd(world, out var endMode)) >= 0)
-        {
-            mode = endMode;
         }
         else if ((index = HitTestPipeBody(world)) >= 0)
         {

@@ -495,7 +495,9 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             if (placed.Material.Id != updatedMaterial.Id)
                 continue;
 
-            placed.Material = updatedMaterial;
+            // A placed variant keeps the base Id, so it takes a fresh snapshot of its own variant.
+            var variant = updatedMaterial.Variants.FirstOrDefault(v => v.Id == placed.Material.SelectedVariantId);
+            placed.Material = variant is null ? updatedMaterial : updatedMaterial.CreateVariantSnapshot(variant);
 
             // The main image is reloaded only when the file exists; otherwise the existing bitmap
             // and size are kept.
@@ -649,17 +651,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
     public void ImportState(DrawingSurfaceState? state)
     {
-        // Any drawing in progress is cancelled before the lists are cleared, so the preview and
-        // drag state never point at removed items.
-        CancelCurrentAction();
-        _pipes.Clear();
-        _wires.Clear();
-        _autoFittings.Clear();
-        _elements.Clear();
-        _libraryMaterials.Clear();
-        _texts.Clear();
-        _libraryMaterialToPlace = null;
-        ClearAllSelections();
+        // The old drawing goes whole: its lists, selections, redo slots and any drawing in progress.
+        ClearAll();
 
         // A null state leaves an empty canvas, and listeners are still told the counts changed.
         if (state == null)
