@@ -53,6 +53,7 @@ public sealed class LibraryPackageService
                 var source = sourceMaterials[i];
                 exported.ImagePath = AddFileToArchive(archive, source.ImagePath, "Images");
                 exported.Model3DPath = AddFileToArchive(archive, source.Model3DPath, "Models3D");
+                exported.SetInnerImagePath(AddFileToArchive(archive, source.GetInnerImagePath(), "Images"));
             }
 
             var categories = await _categoryService.LoadAsync();
@@ -100,6 +101,7 @@ public sealed class LibraryPackageService
         {
             incoming.ImagePath = ExtractPackageFile(archive, incoming.ImagePath, _libraryService.ImagesFolder);
             incoming.Model3DPath = ExtractPackageFile(archive, incoming.Model3DPath, _libraryService.ModelsFolder);
+            incoming.SetInnerImagePath(ExtractPackageFile(archive, incoming.GetInnerImagePath(), _libraryService.ImagesFolder));
 
             var index = currentMaterials.FindIndex(x => x.Id == incoming.Id);
             if (index >= 0)

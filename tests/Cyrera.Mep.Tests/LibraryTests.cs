@@ -60,6 +60,7 @@ public sealed class LibraryTests : AppDataFolder
         await File.WriteAllBytesAsync(image, [137, 80, 78, 71]);
         var pump = Material("Насос");
         pump.ImagePath = library.ImportImage(image);
+        pump.SetInnerImagePath(library.ImportImage(image));
         await library.AddAsync(pump);
         await new MaterialCategoryService(library).AddAsync("Мої вузли");
         var package = Path.Combine(Root, "out", "lib.cmeplib");
@@ -73,6 +74,8 @@ public sealed class LibraryTests : AppDataFolder
         var imported = Assert.Single(await target.LoadAsync());
         Assert.StartsWith(target.ImagesFolder, imported.ImagePath);
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, await File.ReadAllBytesAsync(imported.ImagePath));
+        Assert.StartsWith(target.ImagesFolder, imported.GetInnerImagePath());
+        Assert.True(File.Exists(imported.GetInnerImagePath()));
         Assert.Contains("Мої вузли", await new MaterialCategoryService(target).LoadAsync());
 
         imported.Name = "Змінений";
