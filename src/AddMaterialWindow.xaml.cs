@@ -155,6 +155,9 @@ public partial class AddMaterialWindow : Window
             // the library.
             LoadBitmap(file);
             _draft.ImagePath = _libraryService.ImportImage(file);
+            // The cut-away was fitted to the old picture, so it is fitted again to the new one.
+            if (_draft.HasInnerView())
+                SetInnerImage(_draft.GetInnerImagePath());
         }
         catch (Exception ex)
         {
@@ -163,10 +166,6 @@ public partial class AddMaterialWindow : Window
         UpdateImages();
     }
 
-    /// <summary>
-    /// The cut-away photo is stretched onto the exterior photo's visible box first, so the drawing
-    /// can swap the two images without the item jumping.
-    /// </summary>
     private void ChooseInnerImage_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrWhiteSpace(_draft.ImagePath))
@@ -176,6 +175,16 @@ public partial class AddMaterialWindow : Window
         if (file == null)
             return;
 
+        SetInnerImage(file);
+        UpdateImages();
+    }
+
+    /// <summary>
+    /// The cut-away photo is stretched onto the exterior photo's visible box first, so the drawing
+    /// can swap the two images without the item jumping.
+    /// </summary>
+    private void SetInnerImage(string file)
+    {
         try
         {
             var normalized = new ImagePairNormalizationService().NormalizeInnerToOuter(_draft.ImagePath, file);
@@ -185,7 +194,6 @@ public partial class AddMaterialWindow : Window
         {
             ShowError("Не вдалося додати фото розрізу.", ex);
         }
-        UpdateImages();
     }
 
     private void ClearInnerImage_Click(object sender, RoutedEventArgs e)
