@@ -430,13 +430,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The XAML texts of every open window are translated again; the combos filled in code are
-    /// rebuilt from the localized names, keeping the surface's current choices.
+    /// rebuilt from the localized names, keeping the surface's current choices. The library panel
+    /// is reloaded, so its filters' "all" entries are in the new language.
     /// </summary>
-    private void OnLanguageChanged()
+    private async void OnLanguageChanged()
     {
         foreach (Window window in Application.Current.Windows)
             GlobalUiLocalization.ApplyTo(window);
         FillNamedCombos();
+        await LibraryPanel.ReloadAsync();
     }
 
     private void Theme_Click(object sender, RoutedEventArgs e) => ThemeService.Toggle();
