@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Media;
 using Cyrera.Mep.Services;
 
 namespace Cyrera.Mep;
@@ -138,10 +139,20 @@ public static class GlobalUiLocalization
     /// <summary>
     /// Translates the texts written in a window or control. Each text is canonicalized before it is
     /// translated, so calling this again after a language switch turns German into English and
-    /// back. Text boxes and combo boxes are not entered, because they hold user input or data.
+    /// back. Text boxes are not entered, because they hold user input, and of a combo box only the
+    /// ComboBoxItem entries are, because its other items are data.
     /// </summary>
-    public static void ApplyTo(DependencyObject root)
+    public static void ApplyTo(DependencyObject root) => ApplyTo(root, []);
+
+    /// <summary>
+    /// Visited holds every element already translated, because an element can be reached both as
+    /// a logical and as a visual child.
+    /// </summary>
+    private static void ApplyTo(DependencyObject root, HashSet<DependencyObject> visited)
     {
+        if (!visited.Add(root))
+            return;
+
         if (root is Window)
             LocalizeProperty(root, Window.TitleProperty);
         if (root is TextBlock)
@@ -162,13 +173,23 @@ public static class GlobalUiLocalization
                 LocalizeProperty(column, DataGridColumn.HeaderProperty);
         }
 
-        if (root is ComboBox or TextBoxBase)
+        if (root is ComboBox combo)
+        {
+            foreach (ComboBoxItem item in combo.Items.OfType<ComboBoxItem>().ToList())
+                ApplyTo(item, visited);
+            return;
+        }
+        if (root is TextBoxBase)
             return;
 
         // The children are copied first because changing a Content or Header string replaces a
-        // logical child while the collection is being walked.
-        foreach (DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>().ToList())
-            ApplyTo(child);
+        // logical child while the collection is being walked. Visual children are walked too, so
+        // the rows an ItemsControl generates from its item template are reached.
+        var children = LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>().ToList();
+        if (root is Visual)
+            children.AddRange(Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(root)).Select(i => VisualTreeHelper.GetChild(root, i)));
+        foreach (DependencyObject child in children)
+            ApplyTo(child, visited);
     }
 
     private static bool IsUkrainian =>

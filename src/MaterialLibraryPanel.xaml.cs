@@ -195,6 +195,8 @@ public partial class MaterialLibraryPanel : UserControl
             .ToList();
 
         MaterialsItems.ItemsSource = results;
+        // The rows are generated only at layout, so their tooltips are translated after it.
+        Dispatcher.InvokeAsync(() => GlobalUiLocalization.ApplyTo(MaterialsItems), System.Windows.Threading.DispatcherPriority.Loaded);
         // The whole sentence, including both numbers, is passed to Translate. For example, "3 з 40
         // матеріалів" means 3 of 40 shown.
         CountText.Text = GlobalUiLocalization.Translate($"{results.Count} з {_all.Count} матеріалів");
