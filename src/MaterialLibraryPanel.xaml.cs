@@ -280,6 +280,9 @@ public partial class MaterialLibraryPanel : UserControl
     private async void EditMaterial_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { DataContext: LibraryMaterial material }) return;
+        // Handled is set before the first await, while the click is still routing, so it does not go
+        // on to trigger other click handling in the row.
+        e.Handled = true;
 
         var win = new AddMaterialWindow(material) { Owner = Window.GetWindow(this) };
         if (win.ShowDialog() == true)
@@ -289,14 +292,12 @@ public partial class MaterialLibraryPanel : UserControl
             // refreshed list.
             MaterialUpdated?.Invoke(material);
         }
-
-        // Handled is set so the click does not go on to trigger other click handling in the row.
-        e.Handled = true;
     }
 
     private async void DeleteMaterial_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { DataContext: LibraryMaterial material }) return;
+        e.Handled = true;
 
         var template = GlobalUiLocalization.Translate("Видалити матеріал «{0}»?");
         // Falls back to concatenating the name when the translated template lacks the {0}
@@ -312,8 +313,6 @@ public partial class MaterialLibraryPanel : UserControl
             await _service.DeleteAsync(material.Id);
             await ReloadAsync();
         }
-
-        e.Handled = true;
     }
     public async System.Threading.Tasks.Task NotifyMaterialUpdatedAsync(LibraryMaterial material)
     {

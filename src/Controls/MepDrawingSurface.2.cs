@@ -777,18 +777,14 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     }
 private void PlaceLibraryMaterial(LibraryMaterial material, Point position)
     {
-        if (string.IsNullOrWhiteSpace(material.ImagePath) || !File.Exists(material.ImagePath))
+        // A missing, unreadable or undecodable image file gives null here, so it cannot throw in the
+        // mouse handler.
+        BitmapImage? image = TryLoadOptionalBitmap(material.ImagePath);
+        if (image == null)
         {
             MessageBox.Show("Не знайдено зображення цього матеріалу.", "CYRERA MEP", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-
-        BitmapImage image = new();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.UriSource = new Uri(material.ImagePath, UriKind.Absolute);
-        image.EndInit();
-        image.Freeze();
 
         // The default width is 120 world units, keeping the image's aspect ratio. When that makes
         // the height exceed 180, the height is capped at 180 and the width is scaled down. For

@@ -94,7 +94,7 @@ public sealed class LibraryPackageService
             throw new NotSupportedException($"Пакет має новішу версію формату {manifest.FormatVersion}. " +
                                             $"Підтримується {CurrentFormatVersion}.");
 
-        var currentMaterials = await _libraryService.LoadAsync();
+        var currentMaterials = await _libraryService.LoadAsync(forWrite: true);
         int importedCount = 0;
 
         foreach (var incoming in manifest.Materials)

@@ -33,10 +33,11 @@ public sealed class MaterialLibraryService
         Directory.CreateDirectory(ModelsFolder);
     }
 
-    public async Task<List<LibraryMaterial>> LoadAsync()
+    public async Task<List<LibraryMaterial>> LoadAsync(bool forWrite = false)
     {
-        // A missing or unreadable database counts as an empty library. A corrupt file is therefore
-        // replaced by the next save.
+        // A missing database counts as an empty library, and so does an unreadable one when the list
+        // is only shown. A load for a write lets the error through, so the next save cannot replace
+        // a file that failed to read.
         if (!File.Exists(DatabasePath))
             return [];
 
@@ -45,7 +46,7 @@ public sealed class MaterialLibraryService
             string json = await File.ReadAllTextAsync(DatabasePath);
             return JsonSerializer.Deserialize<List<LibraryMaterial>>(json, _jsonOptions) ?? [];
         }
-        catch
+        catch when (!forWrite)
         {
             return [];
         }
@@ -60,7 +61,7 @@ public sealed class MaterialLibraryService
 
     public async Task AddAsync(LibraryMaterial material)
     {
-        List<LibraryMaterial> materials = await LoadAsync();
+        List<LibraryMaterial> materials = await LoadAsync(forWrite: true);
         materials.Add(material);
         await SaveAllAsync(materials);
     }
@@ -84,7 +85,7 @@ public sealed class MaterialLibraryService
 
     public async Task UpdateAsync(LibraryMaterial material)
     {
-        List<LibraryMaterial> materials = await LoadAsync();
+        List<LibraryMaterial> materials = await LoadAsync(forWrite: true);
         // Materials are matched by Id only. Only the first match is replaced.
         int index = materials.FindIndex(x => x.Id == material.Id);
         if (index < 0)
@@ -99,7 +100,7 @@ public sealed class MaterialLibraryService
     /// </summary>
     public async Task DeleteAsync(Guid id)
     {
-        List<LibraryMaterial> materials = await LoadAsync();
+        List<LibraryMaterial> materials = await LoadAsync(forWrite: true);
         LibraryMaterial? material = materials.FirstOrDefault(x => x.Id == id);
         if (material is null)
             return;

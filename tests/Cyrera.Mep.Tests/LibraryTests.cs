@@ -31,12 +31,14 @@ public sealed class LibraryTests : AppDataFolder
     }
 
     [Fact]
-    public async Task Corrupt_library_file_loads_as_empty()
+    public async Task Corrupt_library_file_loads_as_empty_and_is_not_overwritten()
     {
         var library = new MaterialLibraryService();
         await File.WriteAllTextAsync(library.DatabasePath, "{ not json");
 
         Assert.Empty(await library.LoadAsync());
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => library.AddAsync(Material("Насос")));
+        Assert.Equal("{ not json", await File.ReadAllTextAsync(library.DatabasePath));
     }
 
     [Fact]
