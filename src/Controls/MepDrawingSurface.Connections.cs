@@ -58,13 +58,11 @@ public sealed partial class MepDrawingSurface : FrameworkElement
                 // exactly the same shift.
                 var actualDelta = movedStart - original.Start;
 
-                var updatedPipe = original with
+                _pipes[_selectedPipeIndex] = original with
                 {
                     Start = original.Start + actualDelta,
                     End = original.End + actualDelta
                 };
-
-                _pipes[_selectedPipeIndex] = updatedPipe;
                 break;
         }
     }
@@ -290,7 +288,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     {
         // This is a fixed world distance, not scaled by zoom, so only ends that really coincide
         // count as joined.
-        const double connectionTolerancePx = 1.0;
+        const double connectionTolerance = 1.0;
 
         for (var i = 0; i < _wires.Count; i++)
         {
@@ -308,23 +306,23 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
             // The else-if lets one end of a neighbour follow at most one of the moved wire's ends,
             // and the start takes priority when both are within tolerance.
-            if (Distance(start, oldStart) <= connectionTolerancePx)
+            if (Distance(start, oldStart) <= connectionTolerance)
             {
                 start = newStart;
                 changed = true;
             }
-            else if (Distance(start, oldEnd) <= connectionTolerancePx)
+            else if (Distance(start, oldEnd) <= connectionTolerance)
             {
                 start = newEnd;
                 changed = true;
             }
 
-            if (Distance(end, oldStart) <= connectionTolerancePx)
+            if (Distance(end, oldStart) <= connectionTolerance)
             {
                 end = newStart;
                 changed = true;
             }
-            else if (Distance(end, oldEnd) <= connectionTolerancePx)
+            else if (Distance(end, oldEnd) <= connectionTolerance)
             {
                 end = newEnd;
                 changed = true;
@@ -709,12 +707,12 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
     private bool TryQuickStartFromElectricalConnector(Point world)
     {
-        const double maxDistance = 16.0;
+        const double maxDistancePixels = 16.0;
 
         PlacedLibraryMaterial? bestPlaced = null;
         MaterialConnector? bestConnector = null;
         var bestPoint = default(Point);
-        var bestDistance = maxDistance / _zoom;
+        var bestDistance = maxDistancePixels / _zoom;
 
         foreach (var placed in _libraryMaterials)
         {
@@ -748,15 +746,15 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         var kind = bestConnector.ElectricalRole switch
         {
             ElectricalRole.PhaseL => (ElectricalWireKind?)ElectricalWireKind.PhaseL,
-            ElectricalRole.PhaseL1 => (ElectricalWireKind?)ElectricalWireKind.PhaseL,
-            ElectricalRole.PhaseL2 => (ElectricalWireKind?)ElectricalWireKind.PhaseL,
-            ElectricalRole.PhaseL3 => (ElectricalWireKind?)ElectricalWireKind.PhaseL,
-            ElectricalRole.NeutralN => (ElectricalWireKind?)ElectricalWireKind.NeutralN,
-            ElectricalRole.ProtectiveEarthPE => (ElectricalWireKind?)ElectricalWireKind.ProtectiveEarthPE,
-            ElectricalRole.Control => (ElectricalWireKind?)ElectricalWireKind.Control,
-            ElectricalRole.Signal => (ElectricalWireKind?)ElectricalWireKind.Signal,
-            ElectricalRole.Bus => (ElectricalWireKind?)ElectricalWireKind.Bus,
-            ElectricalRole.Cable => (ElectricalWireKind?)ElectricalWireKind.PhaseL, // przewód bez określonej fazy
+            ElectricalRole.PhaseL1 => ElectricalWireKind.PhaseL,
+            ElectricalRole.PhaseL2 => ElectricalWireKind.PhaseL,
+            ElectricalRole.PhaseL3 => ElectricalWireKind.PhaseL,
+            ElectricalRole.NeutralN => ElectricalWireKind.NeutralN,
+            ElectricalRole.ProtectiveEarthPE => ElectricalWireKind.ProtectiveEarthPE,
+            ElectricalRole.Control => ElectricalWireKind.Control,
+            ElectricalRole.Signal => ElectricalWireKind.Signal,
+            ElectricalRole.Bus => ElectricalWireKind.Bus,
+            ElectricalRole.Cable => ElectricalWireKind.PhaseL, // przewód bez określonej fazy
             _ => null
         };
 
@@ -966,7 +964,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         return SnapWireDirection(start, world);
     }
-    private bool AreWireSegmentsCompatibleForSnap(ElectricalWireSegment existing)
+
+    private bool IsCurrentWireCompatibleWithSegment(ElectricalWireSegment existing)
     {
         var currentCable = WireCableName?.Trim() ?? "";
         var existingCable = existing.CableName?.Trim() ?? "";
@@ -1003,7 +1002,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         // 1. Najwyższy priorytet: końcówki kompatybilnych przewodów.
         foreach (var wire in _wires)
         {
-            if (!AreWireSegmentsCompatibleForSnap(wire))
+            if (!IsCurrentWireCompatibleWithSegment(wire))
             {
                 continue;
             }
@@ -1067,7 +1066,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         foreach (var wire in _wires)
         {
-            if (!AreWireSegmentsCompatibleForSnap(wire))
+            if (!IsCurrentWireCompatibleWithSegment(wire))
             {
                 continue;
             }

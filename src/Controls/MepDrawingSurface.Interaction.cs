@@ -68,6 +68,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         return bitmap;
     }
+
     /// <summary>
     /// Raises all count events, then redraws and takes keyboard focus so shortcuts keep reaching
     /// the surface after the change.
@@ -520,7 +521,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         if (Tool == EditorTool.Wire)
         {
-            Point target = _wireStartWorld is { } wireCurrent ? GetSmartWireTarget(wireCurrent, world) : SnapElectricalPoint(world);
+            Point target = _wireStartWorld is { } wireStart ? GetSmartWireTarget(wireStart, world) : SnapElectricalPoint(world);
             if (_wireStartWorld is null)
             {
                 _selectedPipeIndex = -1;
@@ -557,26 +558,26 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             return;
         }
 
-        Point target2 = _pipeStartWorld is { } current ? GetSmartPipeTarget(current, world) : SnapSmart(world);
+        Point pipeTarget = _pipeStartWorld is { } pipeStart ? GetSmartPipeTarget(pipeStart, world) : SnapSmart(world);
         if (_pipeStartWorld is null)
         {
             _selectedPipeIndex = -1;
             _selectedElementIndex = -1;
-            _pipeStartWorld = target2;
-            _pipePreviewWorld = target2;
+            _pipeStartWorld = pipeTarget;
+            _pipePreviewWorld = pipeTarget;
             CaptureMouse();
         }
         else
         {
             Point start = _pipeStartWorld.Value;
-            if (Distance(start, target2) > 0.5)
+            if (Distance(start, pipeTarget) > 0.5)
             {
-                _pipes.Add(new PipeSegment(start, target2, SystemKind, SelectedPipeSize, Material, AnimateFlow));
+                _pipes.Add(new PipeSegment(start, pipeTarget, SystemKind, SelectedPipeSize, Material, AnimateFlow));
                 PipeCountChanged?.Invoke(_pipes.Count);
                 RebuildAutomaticFittings();
             }
-            _pipeStartWorld = target2;
-            _pipePreviewWorld = target2;
+            _pipeStartWorld = pipeTarget;
+            _pipePreviewWorld = pipeTarget;
         }
 
         InvalidateVisual();
@@ -656,8 +657,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         Point screen = e.GetPosition(this);
         Point worldBefore = ScreenToWorld(screen);
-        double factor2 = e.Delta > 0 ? 1.12 : 1 / 1.12;
-        _zoom = Math.Clamp(_zoom * factor2, 0.25, 4.0);
+        double zoomFactor = e.Delta > 0 ? 1.12 : 1 / 1.12;
+        _zoom = Math.Clamp(_zoom * zoomFactor, 0.25, 4.0);
         // Pan is recomputed so the world point under the cursor stays fixed after zooming. For
         // example, a screen point of 100 at world 50 with a new zoom of 2 gives a pan of 100 − 100
         // = 0.
@@ -731,8 +732,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
         // the toggle does nothing.
         if (placed.InnerImage is null)
         {
-            string innerImagePath = placed.Material.GetInnerImagePath();
-            placed.InnerImage = TryLoadOptionalBitmap(innerImagePath);
+            placed.InnerImage = TryLoadOptionalBitmap(placed.Material.GetInnerImagePath());
             if (placed.InnerImage is not null)
             {
                 placed.InnerOpaqueBoundsNormalized = GetOpaqueBoundsNormalized(placed.InnerImage);
@@ -775,7 +775,8 @@ public sealed partial class MepDrawingSurface : FrameworkElement
             return null;
         }
     }
-private void PlaceLibraryMaterial(LibraryMaterial material, Point position)
+
+    private void PlaceLibraryMaterial(LibraryMaterial material, Point position)
     {
         // A missing, unreadable or undecodable image file gives null here, so it cannot throw in the
         // mouse handler.

@@ -26,7 +26,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
     private string _textToPlace = "Текст";
     private string _textFontFamily = "Segoe UI";
     private double _textFontSize = 22;
-    private Color _textColor = Color.FromRgb(17, 24, 39);
+    private Color _textColor = DefaultTextColor;
     private bool _textBold;
     private bool _textItalic;
     private bool _textUnderline;
@@ -224,7 +224,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
 
         // CacheOption OnLoad makes the decoder read every byte during EndInit, so the stream can
         // be disposed when this method returns without breaking the image.
-        using var ms = new System.IO.MemoryStream(imageData, false);
+        using var ms = new MemoryStream(imageData, false);
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
@@ -525,8 +525,7 @@ public sealed partial class MepDrawingSurface : FrameworkElement
                 }
             }
 
-            var innerPath = updatedMaterial.GetInnerImagePath();
-            placed.InnerImage = TryLoadOptionalBitmap(innerPath);
+            placed.InnerImage = TryLoadOptionalBitmap(updatedMaterial.GetInnerImagePath());
             placed.InnerOpaqueBoundsNormalized = placed.InnerImage != null
                 ? GetOpaqueBoundsNormalized(placed.InnerImage)
                 : new Rect(0, 0, 1, 1);
