@@ -33,8 +33,8 @@ public sealed class ProfessionalPdfService
 
         // The document is disposed when the method exits, after Save has written the file.
         using var document = new PdfDocument();
-        document.Info.Title = Safe(project.Info?.DrawingName, project.ProjectName);
-        document.Info.Author = Safe(company.CompanyName, "CYRERA MEP");
+        document.Info.Title = FirstNonBlank(project.Info?.DrawingName, project.ProjectName);
+        document.Info.Author = FirstNonBlank(company.CompanyName, "CYRERA MEP");
         document.Info.Creator = "CYRERA MEP";
 
         var page = document.AddPage();
@@ -51,12 +51,12 @@ public sealed class ProfessionalPdfService
         // The larger format gets slightly wider margins and a wider legend panel.
         double margin = pageSize == DrawingPdfPageSize.A2 ? 12 : 11;
         double legendW = pageSize == DrawingPdfPageSize.A2 ? 150 : 118;
-        double content = margin;
+        double contentX = margin;
         double contentY = margin;
         double contentW = pageW - margin * 2;
         double contentH = pageH - margin * 2;
 
-        double drawX = content;
+        double drawX = contentX;
         double drawY = contentY;
         // The drawing gets the width left after the legend panel and a 6 pt gap. Example for A3
         // landscape (1191 pt wide): margin 11, contentW 1169, drawW 1169 - 118 - 6 = 1045, panelX
@@ -80,8 +80,8 @@ public sealed class ProfessionalPdfService
     public void ExportSpecificationPdf(string filePath, ProjectSpecification specification, CompanyProfile company, ProjectDocument project)
     {
         using var document = new PdfDocument();
-        document.Info.Title = "Специфікація — " + Safe(project.ProjectName, "Проєкт");
-        document.Info.Author = Safe(company.CompanyName, "CYRERA MEP");
+        document.Info.Title = "Специфікація — " + FirstNonBlank(project.ProjectName, "Проєкт");
+        document.Info.Author = FirstNonBlank(company.CompanyName, "CYRERA MEP");
         document.Info.Creator = "CYRERA MEP";
 
         var rows = BuildSpecificationRows(specification);
@@ -106,7 +106,7 @@ public sealed class ProfessionalPdfService
             double y = 96;
             DrawText(gfx, "СПЕЦИФІКАЦІЯ МАТЕРІАЛІВ", 30, y, 16, bold: true, color: Dark);
             y += 26;
-            DrawText(gfx, Safe(project.Info?.DrawingName, project.ProjectName), 30, y, 10, color: Muted);
+            DrawText(gfx, FirstNonBlank(project.Info?.DrawingName, project.ProjectName), 30, y, 10, color: Muted);
             y += 22;
 
             DrawTableHeader(gfx, 30, y, pageW - 60);
@@ -187,7 +187,7 @@ public sealed class ProfessionalPdfService
         // scaled logo.
         logoTextStart = headerX + logoSize + 16;
 
-        DrawText(gfx, Safe(company.CompanyName, "Проєктне бюро"), logoTextStart, headerY + 2, compact ? 14 : 16, true, Dark);
+        DrawText(gfx, FirstNonBlank(company.CompanyName, "Проєктне бюро"), logoTextStart, headerY + 2, compact ? 14 : 16, true, Dark);
         string contacts = JoinNonEmpty("   •   ", company.Phone, company.Email, company.Website);
         if (!string.IsNullOrWhiteSpace(contacts))
         {
@@ -258,9 +258,9 @@ public sealed class ProfessionalPdfService
         gfx.DrawLine(new XPen(Border, 0.7), x, cy, x + width, cy);
         cy += 12;
 
-        DrawTextClipped(gfx, Safe(info.DrawingName, "Схема інженерних систем"), x + 10, cy, width - 20, 10, true, Dark);
+        DrawTextClipped(gfx, FirstNonBlank(info.DrawingName, "Схема інженерних систем"), x + 10, cy, width - 20, 10, true, Dark);
         cy += 27;
-        DrawTextClipped(gfx, Safe(info.ObjectName, project.ProjectName), x + 10, cy, width - 20, 10, true, Dark);
+        DrawTextClipped(gfx, FirstNonBlank(info.ObjectName, project.ProjectName), x + 10, cy, width - 20, 10, true, Dark);
         cy += 22;
 
         if (!string.IsNullOrWhiteSpace(info.ObjectAddress))
@@ -275,15 +275,15 @@ public sealed class ProfessionalPdfService
         double sy = stampY + 10;
 
         DrawText(gfx, "ПРОЄКТ", x + 10, sy, 5.8, color: Muted);
-        DrawText(gfx, Safe(info.ProjectNumber, "—"), x + 10, sy + 12, 8.5, true, Dark);
+        DrawText(gfx, FirstNonBlank(info.ProjectNumber, "—"), x + 10, sy + 12, 8.5, true, Dark);
         sy += 34;
 
         DrawText(gfx, "ЗАМОВНИК", x + 10, sy, 5.8, color: Muted);
-        DrawTextClipped(gfx, Safe(info.Customer, "—"), x + 10, sy + 12, width - 20, 7.0, false, Dark);
+        DrawTextClipped(gfx, FirstNonBlank(info.Customer, "—"), x + 10, sy + 12, width - 20, 7.0, false, Dark);
         sy += 34;
 
         DrawText(gfx, "ПРОЄКТАНТ", x + 10, sy, 5.8, color: Muted);
-        DrawTextClipped(gfx, Safe(info.Designer, company.DesignerName, "—"), x + 10, sy + 12, width - 20, 7.0, false, Dark);
+        DrawTextClipped(gfx, FirstNonBlank(info.Designer, company.DesignerName, "—"), x + 10, sy + 12, width - 20, 7.0, false, Dark);
         sy += 34;
 
         // The vertical divider splits the revision cell from the sheet cell and runs to the panel
@@ -292,16 +292,16 @@ public sealed class ProfessionalPdfService
         gfx.DrawLine(new XPen(Border, 0.7), x + half, sy - 4, x + half, y + height);
 
         DrawText(gfx, "РЕВІЗІЯ", x + 10, sy, 5.8, color: Muted);
-        DrawText(gfx, Safe(info.Revision, "—"), x + 10, sy + 12, 8, true, Dark);
+        DrawText(gfx, FirstNonBlank(info.Revision, "—"), x + 10, sy + 12, 8, true, Dark);
 
         DrawText(gfx, "АРКУШ", x + half + 8, sy, 5.8, color: Muted);
-        DrawText(gfx, Safe(info.SheetNumber, "1") + " / " + Safe(info.SheetCount, "1"), x + half + 8, sy + 12, 9, true, Dark);
+        DrawText(gfx, FirstNonBlank(info.SheetNumber, "1") + " / " + FirstNonBlank(info.SheetCount, "1"), x + half + 8, sy + 12, 9, true, Dark);
         sy += 34;
 
         DrawText(gfx, "ДАТА", x + 10, sy, 5.8, color: Muted);
         // An unset date falls back to the export day.
         DrawText(gfx, (info.ProjectDate == default ? DateTime.Today : info.ProjectDate).ToString("dd.MM.yyyy"), x + 10, sy + 12, 7, true, Dark);
-        DrawRightText(gfx, Safe(company.CompanyName, "CYRERA MEP"), x + width - 10, sy + 12, 6.5, true, Dark);
+        DrawRightText(gfx, FirstNonBlank(company.CompanyName, "CYRERA MEP"), x + width - 10, sy + 12, 6.5, true, Dark);
     }
 
     private static void DrawLegend(XGraphics gfx, double x, double y)
@@ -354,22 +354,22 @@ public sealed class ProfessionalPdfService
         // first column.
         gfx.DrawLine(new XPen(Border, 0.7), x, y + 34, x + col1, y + 34);
 
-        DrawText(gfx, Safe(info.DrawingName, "Схема інженерних систем"), x + 10, y + 9, 12, true, Dark);
+        DrawText(gfx, FirstNonBlank(info.DrawingName, "Схема інженерних систем"), x + 10, y + 9, 12, true, Dark);
         DrawText(gfx, JoinNonEmpty("  •  ", info.ObjectName, info.ObjectAddress), x + 10, y + 44, 8.3, color: Muted);
-        DrawText(gfx, "Замовник: " + Safe(info.Customer, "—"), x + 10, y + 61, 7.6, color: Dark);
-        DrawText(gfx, "Проєктант: " + Safe(info.Designer, company.DesignerName, "—"), x + 10, y + 76, 7.6, color: Dark);
+        DrawText(gfx, "Замовник: " + FirstNonBlank(info.Customer, "—"), x + 10, y + 61, 7.6, color: Dark);
+        DrawText(gfx, "Проєктант: " + FirstNonBlank(info.Designer, company.DesignerName, "—"), x + 10, y + 76, 7.6, color: Dark);
 
-        double right = x + col1 + 9;
-        DrawText(gfx, "ПРОЄКТ", right, y + 9, 6.5, color: Muted);
-        DrawText(gfx, Safe(info.ProjectNumber, "—"), right, y + 22, 10, true, Dark);
-        DrawText(gfx, "РЕВІЗІЯ", right, y + 45, 6.5, color: Muted);
-        DrawText(gfx, Safe(info.Revision, "—"), right, y + 58, 9, true, Dark);
+        double projectColumnX = x + col1 + 9;
+        DrawText(gfx, "ПРОЄКТ", projectColumnX, y + 9, 6.5, color: Muted);
+        DrawText(gfx, FirstNonBlank(info.ProjectNumber, "—"), projectColumnX, y + 22, 10, true, Dark);
+        DrawText(gfx, "РЕВІЗІЯ", projectColumnX, y + 45, 6.5, color: Muted);
+        DrawText(gfx, FirstNonBlank(info.Revision, "—"), projectColumnX, y + 58, 9, true, Dark);
 
-        double right2 = x + col1 + col2 + 8;
-        DrawText(gfx, "АРКУШ", right2, y + 9, 6.5, color: Muted);
-        DrawText(gfx, Safe(info.SheetNumber, "1") + " / " + Safe(info.SheetCount, "1"), right2, y + 23, 13, true, Dark);
-        DrawText(gfx, "ДАТА", right2, y + 50, 6.5, color: Muted);
-        DrawText(gfx, (info.ProjectDate == default ? DateTime.Today : info.ProjectDate).ToString("dd.MM.yyyy"), right2, y + 64, 8.5, true, Dark);
+        double sheetColumnX = x + col1 + col2 + 8;
+        DrawText(gfx, "АРКУШ", sheetColumnX, y + 9, 6.5, color: Muted);
+        DrawText(gfx, FirstNonBlank(info.SheetNumber, "1") + " / " + FirstNonBlank(info.SheetCount, "1"), sheetColumnX, y + 23, 13, true, Dark);
+        DrawText(gfx, "ДАТА", sheetColumnX, y + 50, 6.5, color: Muted);
+        DrawText(gfx, (info.ProjectDate == default ? DateTime.Today : info.ProjectDate).ToString("dd.MM.yyyy"), sheetColumnX, y + 64, 8.5, true, Dark);
     }
 
     private static List<SpecPdfRow> BuildSpecificationRows(ProjectSpecification specification)
@@ -470,11 +470,11 @@ public sealed class ProfessionalPdfService
     {
         double y = pageH - 70;
         gfx.DrawLine(new XPen(Border, 0.7), 30, y, pageW - 30, y);
-        DrawText(gfx, Safe(company.CompanyName, "Проєктне бюро"), 30, y + 12, 8, true, Dark);
+        DrawText(gfx, FirstNonBlank(company.CompanyName, "Проєктне бюро"), 30, y + 12, 8, true, Dark);
         DrawText(gfx, JoinNonEmpty(" • ", company.Phone, company.Email, company.Website), 30, y + 29, 7, color: Muted);
         // The page number counts pages drawn so far. No total is shown, because it is unknown
         // while pages are being produced.
-        DrawRightText(gfx, $"Проєкт: {Safe(project.Info?.ProjectNumber, "—")}   |   Сторінка {pageNumber}", pageW - 30, y + 18, 7.5, color: Dark);
+        DrawRightText(gfx, $"Проєкт: {FirstNonBlank(project.Info?.ProjectNumber, "—")}   |   Сторінка {pageNumber}", pageW - 30, y + 18, 7.5, color: Dark);
     }
 
     private static void DrawFallbackLogo(XGraphics gfx, double x, double y, double width, double height)
@@ -515,10 +515,10 @@ public sealed class ProfessionalPdfService
     private static void DrawRightText(XGraphics gfx, string text, double right, double y, double size, bool bold = false, XColor? color = null)
     {
         var font = new XFont("Segoe UI", size, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
-        var size2 = gfx.MeasureString(text ?? "", font);
+        var textSize = gfx.MeasureString(text ?? "", font);
         // Measures with the same font that DrawText builds, so the right edge of the text lands on
         // right.
-        DrawText(gfx, text, right - size2.Width, y, size, bold, color);
+        DrawText(gfx, text, right - textSize.Width, y, size, bold, color);
     }
 
     private static void DrawCenteredText(XGraphics gfx, string text, double x, double y, double width, double height, double size, bool bold, XColor color)
@@ -541,7 +541,7 @@ public sealed class ProfessionalPdfService
         DrawText(gfx, value, x, y, size, bold, color);
     }
 
-    private static string Safe(params string?[] values)
+    private static string FirstNonBlank(params string?[] values)
     {
         // Returns the first argument that is not null or whitespace, trimmed, and returns an empty
         // string when every argument is blank. The order of arguments is the order of preference.

@@ -20,7 +20,7 @@ public sealed class SpecificationExportService
         sb.AppendLine("ТРУБИ");
         sb.AppendLine("Система;Виробник;Система труб;Матеріал;DN;Зовнішній діаметр, мм;Кількість ділянок;Довжина на кресленні");
         foreach (var p in specification.Pipes)
-            sb.AppendLine(string.Join(";", Csv(SystemName(p.SystemKind)), Csv(p.Manufacturer), Csv(p.SystemName), Csv(p.MaterialGroup), p.DN.ToString(CultureInfo.InvariantCulture), p.OutsideDiameterMm.ToString("0.##", CultureInfo.InvariantCulture), p.SegmentCount.ToString(CultureInfo.InvariantCulture), p.DrawingLength.ToString("0.##", CultureInfo.InvariantCulture)));
+            sb.AppendLine(string.Join(";", Csv(SystemKindName(p.SystemKind)), Csv(p.Manufacturer), Csv(p.SystemName), Csv(p.MaterialGroup), p.DN.ToString(CultureInfo.InvariantCulture), p.OutsideDiameterMm.ToString("0.##", CultureInfo.InvariantCulture), p.SegmentCount.ToString(CultureInfo.InvariantCulture), p.DrawingLength.ToString("0.##", CultureInfo.InvariantCulture)));
         sb.AppendLine();
         sb.AppendLine("ЕЛЕКТРИКА");
         sb.AppendLine("Тип;Переріз, мм²;Кабель;Кількість ділянок;Довжина на кресленні");
@@ -76,7 +76,7 @@ public sealed class SpecificationExportService
         // The print table joins manufacturer and system name into one cell. Trim drops the stray
         // space when either part is empty. Numbers here follow the current culture, unlike the
         // spreadsheet export.
-        foreach (var r in rows) AddRow(table, false, SystemName(r.SystemKind), (r.Manufacturer + " " + r.SystemName).Trim(), $"DN{r.DN}", r.OutsideDiameterMm.ToString("0.##"), r.SegmentCount.ToString());
+        foreach (var r in rows) AddRow(table, false, SystemKindName(r.SystemKind), (r.Manufacturer + " " + r.SystemName).Trim(), $"DN{r.DN}", r.OutsideDiameterMm.ToString("0.##"), r.SegmentCount.ToString());
         return table;
     }
     private static Table BuildWireTable(IEnumerable<WireSpecificationRow> rows)
@@ -96,7 +96,7 @@ public sealed class SpecificationExportService
         var table = new Table { CellSpacing = 0 };
         // One column per header. Data rows are expected to pass the same number of values.
         foreach (var _ in headers) table.Columns.Add(new TableColumn());
-        var group = new TableRowGroup(); table.RowGroups.Add(group);
+        table.RowGroups.Add(new TableRowGroup());
         AddRow(table, true, headers);
         return table;
     }
@@ -120,7 +120,7 @@ public sealed class SpecificationExportService
     /// column.
     /// </summary>
     private static string Csv(string value) { var s = value ?? ""; return s.Contains(';') || s.Contains('"') || s.Contains('\n') || s.Contains('\r') ? "\"" + s.Replace("\"", "\"\"") + "\"" : s; }
-    private static string SystemName(MepSystemKind kind) => kind switch
+    private static string SystemKindName(MepSystemKind kind) => kind switch
     {
         MepSystemKind.HeatingSupply => "Опалення - подача",
         MepSystemKind.HeatingReturn => "Опалення - обратка",
