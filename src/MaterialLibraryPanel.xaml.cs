@@ -314,10 +314,10 @@ public partial class MaterialLibraryPanel : UserControl
             await ReloadAsync();
         }
     }
-    public async System.Threading.Tasks.Task NotifyMaterialUpdatedAsync(LibraryMaterial material)
+
+    public async Task NotifyMaterialUpdatedAsync(LibraryMaterial material)
     {
         await ReloadAsync();
         MaterialUpdated?.Invoke(material);
     }
-    
 }
